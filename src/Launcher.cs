@@ -163,8 +163,15 @@ namespace TrinityPythonIA
         {
             var psi = new ProcessStartInfo();
             psi.FileName = Url;
-            // Starting a URL through the shell opens it in the default browser.
+            // Starting a URL through the shell opens it in the default browser on Windows; Mono
+            // cannot do so on Unix, where xdg-open opens it instead.
             psi.UseShellExecute = true;
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                psi.FileName = "xdg-open";
+                psi.Arguments = Url;
+                psi.UseShellExecute = false;
+            }
             Process.Start(psi);
         }
     }
